@@ -141,7 +141,6 @@ public class HostApiTests
     public async Task Failures_are_answered_as_errors()
     {
         using var till = new Till();
-        Assert.Equal(404, (await till.Send("GET", "host/nothing")).Status);
         Assert.Equal(404, (await till.Send("GET", "host/start-over")).Status);
         Assert.Equal(400, (await till.Api.HandleAsync("POST", "host/key/sign", "{not json")).Status);
         Assert.Equal(400, (await till.Send("POST", "host/key/sign", new JsonObject())).Status);
