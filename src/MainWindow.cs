@@ -63,9 +63,9 @@ internal sealed class MainWindow : Window, IDisposable
         core.Settings.IsStatusBarEnabled = false;
         core.NewWindowRequested += (_, e) => e.Handled = true;    // no links that open anywhere
         // The trailing slash keeps a host such as pos.braverio.local.other from passing the prefix
-        // test.
+        // test. Without the app, the missing-app message below arrives as a data: URI and must pass.
         core.NavigationStarting += (_, e) =>             // the app never leaves its own origin
-            e.Cancel = !e.Uri.StartsWith($"{Origin}/", StringComparison.OrdinalIgnoreCase);
+            e.Cancel = _files.Exists && !e.Uri.StartsWith($"{Origin}/", StringComparison.OrdinalIgnoreCase);
 
         // The app's own origin answers from the host. window.open cannot escape it:
         // NewWindowRequested is refused above.

@@ -38,13 +38,22 @@ public sealed class TillDatabase : IDisposable
             Password = Convert.ToHexString(LoadOrCreateKey(keyPath)),
             Pooling = false,
         }.ToString());
-        connection.Open();
-        using (var command = connection.CreateCommand())
+        try
         {
-            command.CommandText = "PRAGMA journal_mode = WAL; SELECT count(*) FROM sqlite_master;";
-            // A wrong key fails here, when the schema is first read, not later on the first real
-            // query.
-            command.ExecuteScalar(); // proves the key reads this file
+            connection.Open();
+            using (var command = connection.CreateCommand())
+            {
+                command.CommandText = "PRAGMA journal_mode = WAL; SELECT count(*) FROM sqlite_master;";
+                // A wrong key fails here, when the schema is first read, not later on the first real
+                // query.
+                command.ExecuteScalar(); // proves the key reads this file
+            }
+        }
+        catch
+        {
+            // Releases the file, so it can be set aside or opened again.
+            connection.Dispose();
+            throw;
         }
         return new TillDatabase(connection);
     }
