@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Printing;
 using System.Runtime.InteropServices;
@@ -35,7 +36,7 @@ public sealed class Printing
             EnumeratedPrintQueueTypes.Connections
         });
         // The default printer comes first, then the rest by name.
-        return new ReadOnlyView<Printer>(queues
+        return new ReadOnlyCollection<Printer>(queues
             .Select(q => new Printer(q.FullName, q.FullName == defaultName, DriverOf(q)))
             .OrderByDescending(p => p.IsDefault)
             .ThenBy(p => p.Name)
