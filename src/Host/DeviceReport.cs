@@ -168,7 +168,7 @@ public sealed partial class DeviceReport(string dataFolder)
     {
         try { return read(); }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException
-            or System.Net.NetworkInformation.NetworkInformationException
+            or NetworkInformationException
             or Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException) { return new JsonObject { ["error"] = e.Message }; }
     }
 

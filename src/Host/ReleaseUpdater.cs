@@ -9,8 +9,6 @@ namespace Braverio.PosHost.Host;
 /// verified against this build's release keys.</summary>
 public sealed class ReleaseUpdater(string appFolder, Func<DateTimeOffset> clock)
 {
-    private readonly string? folder = appFolder;
-    private readonly Func<DateTimeOffset> clock = clock;
     private UpdateManager? manager;
     private VelopackAsset? ready;
 
@@ -19,11 +17,11 @@ public sealed class ReleaseUpdater(string appFolder, Func<DateTimeOffset> clock)
 
     /// <summary>Downloads the release signed by <paramref name="manifestJws"/> and stages it.
     /// Nothing is downloaded unless the signature verifies against this build's keys and the package is the one signed.</summary>
-    public async System.Threading.Tasks.Task<JsonObject> PrepareAsync(string manifestJws, CancellationToken ct = default)
+    public async Task<JsonObject> PrepareAsync(string manifestJws, CancellationToken ct = default)
     {
         // The keys file sits beside the running build, so the keys that verify a release are the
         // ones that shipped with the build doing the updating.
-        var keysFile = Path.Combine(folder!, "release-keys.json");
+        var keysFile = Path.Combine(appFolder, "release-keys.json");
         if (!File.Exists(keysFile))
         {
             return Answer("refused", "This till was built without Braverio's release keys; it cannot update itself");
@@ -107,7 +105,7 @@ public sealed class ReleaseUpdater(string appFolder, Func<DateTimeOffset> clock)
 
     /// <summary>Stages and, once ready, applies and restarts: <see cref="PrepareAsync"/> followed by
     /// <see cref="InstallNow"/>.</summary>
-    public async System.Threading.Tasks.Task<JsonObject> ApplyAsync(string manifestJws, CancellationToken ct = default)
+    public async Task<JsonObject> ApplyAsync(string manifestJws, CancellationToken ct = default)
     {
         var prepared = await PrepareAsync(manifestJws, ct);
         // Anything other than "ready", including "up_to_date", is passed back unchanged and

@@ -17,8 +17,6 @@ public sealed class TillKey(string keyName = TillKey.DefaultName)
         CngProvider.MicrosoftSoftwareKeyStorageProvider,
     ];
 
-    private string _keyName = keyName;
-
     /// <summary>True once a key exists.</summary>
     public bool Exists
     {
@@ -54,7 +52,7 @@ public sealed class TillKey(string keyName = TillKey.DefaultName)
                     KeyCreationOptions = CngKeyCreationOptions.OverwriteExistingKey,
                 };
 
-                using var key = CngKey.Create(CngAlgorithm.ECDsaP256, _keyName, parameters);
+                using var key = CngKey.Create(CngAlgorithm.ECDsaP256, keyName, parameters);
                 return PublicKeyOf(key);
             }
             catch (CryptographicException) when (provider == CngProvider.MicrosoftPlatformCryptoProvider)
@@ -102,9 +100,9 @@ public sealed class TillKey(string keyName = TillKey.DefaultName)
             try
             {
                 // Exists is checked first because Open throws when the key is absent.
-                if (CngKey.Exists(_keyName, provider))
+                if (CngKey.Exists(keyName, provider))
                 {
-                    return CngKey.Open(_keyName, provider);
+                    return CngKey.Open(keyName, provider);
                 }
             }
             catch (CryptographicException)
