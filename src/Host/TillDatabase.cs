@@ -150,21 +150,21 @@ public sealed class TillDatabase : IDisposable
     {
         var result = new StringBuilder(sql.Length + 8);
         var count = 0;
-        char? isQuote = null;
+        char? quote = null;
         foreach (var c in sql)
         {
             // Both quote kinds open a span; only the same character closes it. A doubled quote
             // closes then reopens it, so its contents stay quoted. Example: "SELECT '?' , ?"
             // becomes "SELECT '?' , ?1".
-            if (isQuote is null && c is '"' or '\'')
+            if (quote is null && c is '"' or '\'')
             {
-                isQuote = c;
+                quote = c;
             }
-            else if (c == isQuote)
+            else if (c == quote)
             {
-                isQuote = null;
+                quote = null;
             }
-            if (c == '?' && isQuote is null)
+            if (c == '?' && quote is null)
             {
                 result.Append('?').Append(++count);
             }
