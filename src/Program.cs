@@ -55,7 +55,7 @@ internal static class Program
         using var fiscal = new FiscalService();
         var updater = new ReleaseUpdater(AppContext.BaseDirectory, () => DateTimeOffset.UtcNow);
         var api = new HostApi(database, new TillKey(settings.Profile is null
-                ? "QualeDor.Till" : $"QualeDor.Till.{settings.Profile}"),
+                ? TillKey.DefaultName : $"{TillKey.DefaultName}.{settings.Profile}"),
             new DeviceReport(data), printing, fiscal, updater, version, () =>
             {
                 // Updates are cancelled first so no update is applied while this copy restarts.
